@@ -13,4 +13,6 @@ public class MembershipItemDto
     public string? Icao { get; set; }
     public string? ThemeColor { get; set; }
     public string? Logo { get; set; }
+    /// <summary>Filed flights of the pilot in this tenant.</summary>
+    public int Flights { get; set; }
 }

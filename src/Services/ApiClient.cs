@@ -553,8 +553,10 @@ public class ApiClient
 
     // --- OpsLink live position --------------------------------------------
 
-    public async Task ReportPositionAsync(object payload)
+    public async Task ReportPositionAsync(double lat, double lon, int heading, string phase,
+        string? dep, string? arr, string? flightNo, string? simbriefType)
     {
+        var payload = new { lat, lon, heading, phase, dep, arr, flight_no = flightNo, simbrief_type = simbriefType };
         // Fire-and-forget sample: the status code is never checked, so a rejected position is
         // silently ignored, like a thrown one.
         try

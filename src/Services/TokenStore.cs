@@ -1,0 +1,6 @@
+namespace DradeTo.App.Services;
+
+public static class TokenStore
+{
+    public static void Clear() { }
+}

@@ -1,0 +1,7 @@
+namespace DradeTo.App.Tests;
+
+public class StartTests
+{
+    [Fact]
+    public void Placeholder() { }
+}
