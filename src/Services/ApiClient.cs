@@ -22,7 +22,9 @@ public class ApiClient
         // One HttpClient per ApiClient: the token and tenant live in its default headers and so
         // apply to every later request. A call that runs past 30 seconds fails with a timeout
         // exception.
-        _http = new HttpClient { BaseAddress = new Uri(BaseUrl), Timeout = TimeSpan.FromSeconds(30) };
+        // DRADETO_API_URL, when set, points the client at another portal (the stand-in in stubs/Portal).
+        var url = Environment.GetEnvironmentVariable("DRADETO_API_URL");
+        _http = new HttpClient { BaseAddress = new Uri(string.IsNullOrWhiteSpace(url) ? BaseUrl : url), Timeout = TimeSpan.FromSeconds(30) };
         _http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         var ver = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
         if (ver is not null)
