@@ -1,6 +1,0 @@
-using System.Windows.Controls;
-
-namespace DradeTo.App.Views;
-
-// placeholder until the pilots page lands
-public class PilotsPage : UserControl { }
