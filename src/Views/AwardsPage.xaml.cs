@@ -13,6 +13,20 @@ public partial class AwardsPage : UserControl
     public AwardsPage()
     {
         InitializeComponent();
+        TitleText.Text = Loc.T("awards_title");
+        IntroText.Text = Loc.T("awards_intro");
+        EarnedLabel.Text = Loc.T("awards_earned");
+        RefreshBtn.Content = Loc.T("ops_refresh");
+        ChTitle.Text = Loc.T("awards_challenge");
+        ChSub.Text = Loc.T("awards_challenge_sub");
+        ChDone.Text = Loc.T("awards_challenge_done");
+        ChBook.Content = Loc.T("events_book");
+        LbTitle.Text = Loc.T("awards_lb");
+        WeeklyTitle.Text = Loc.T("awards_lb_weekly");
+        StreakTitle.Text = Loc.T("awards_lb_streak");
+        LandingTitle.Text = Loc.T("awards_lb_landings");
+        WeeklyEmpty.Text = StreakEmpty.Text = LandingEmpty.Text = Loc.T("awards_lb_empty");
+        WeeklyChampCaption.Text = StreakChampCaption.Text = LandingChampCaption.Text = Loc.T("awards_lb_lastchamp");
 
         var m = Session.Me?.Membership;
         long flights = m?.Flights ?? 0;

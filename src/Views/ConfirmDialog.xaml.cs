@@ -9,6 +9,9 @@ public partial class ConfirmDialog : Window
     public ConfirmDialog(string message)
     {
         InitializeComponent();
+        Title = TitleText.Text = Loc.T("confirm_delete_title");
+        YesText.Text = Loc.T("confirm_delete_yes");
+        NoBtn.Content = Loc.T("common_cancel");
         MsgText.Text = message;
     }
 
