@@ -25,6 +25,8 @@ public static class Awards
 
     public static List<AwardTier> Build(int totalRoutes)
     {
+        // An unknown route count (0) takes 100, the intro's "one badge for every 5 flights".
+        int routes = totalRoutes > 0 ? totalRoutes : 100;
         var tiers = new List<AwardTier>();
         for (int i = 0; i < 20; i++)
         {
@@ -34,7 +36,7 @@ public static class Awards
                 Pct = pct,
                 // Rounded up, and at least one flight so no badge comes without flying; few routes
                 // make neighbouring tiers share a threshold.
-                Threshold = Math.Max(1, (totalRoutes * pct + 99) / 100),
+                Threshold = Math.Max(1, (routes * pct + 99) / 100),
                 Color1 = Metals[i / 5].C1,
                 Color2 = Metals[i / 5].C2,
                 Glyph = Glyphs[i % 5],

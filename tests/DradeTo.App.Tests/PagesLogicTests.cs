@@ -18,8 +18,8 @@ public class PagesLogicTests
     [InlineData(10, 0, 0)]
     [InlineData(10, 3, 6)]
     [InlineData(10, 500, 20)]
-    // Unknown route count: no badge without a flight, the first flight earns them all.
-    [InlineData(0, 1, 20)]
+    // Unknown route count: one badge every 5 flights.
+    [InlineData(0, 12, 2)]
     public void EarnedCountWithSharedThresholds(int routes, long flights, int earned)
     {
         var tiers = Awards.Build(routes);
