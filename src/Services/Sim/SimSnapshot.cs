@@ -1,5 +1,10 @@
 namespace DradeTo.App.Services.Sim;
 
+/// <summary>
+/// One sample of the user aircraft, in the units the names say. What a simulator doesn't give is
+/// marked: -1 (MagHeadingDeg, GearPct, SpoilersPct, WindDirDeg, WindKt, the Gsx values), -99999
+/// (TouchdownFpm), -999 (OatC); SwitchesAvail is false when switch states weren't read.
+/// </summary>
 public class SimSnapshot
 {
     public double Latitude { get; init; }
