@@ -62,7 +62,7 @@ public static class Program
         // --- Sign-in ---
         open.MapPost("/auth/login", (LoginIn b) =>
         {
-            var u = s.Users.Find(x => x.Email.Equals(b.Email?.Trim(), StringComparison.OrdinalIgnoreCase));
+            var u = s.UserByEmail(b.Email);
             if (u is null || u.Password != b.Password) return Err(401, "Wrong e-mail or password.");
             if (u.Role == "pending") return Err(403, "Your application is still awaiting approval.");
             var token = Guid.NewGuid().ToString("N");
@@ -73,7 +73,7 @@ public static class Program
         {
             if (string.IsNullOrWhiteSpace(b.Name) || string.IsNullOrWhiteSpace(b.Email) || string.IsNullOrEmpty(b.Password))
                 return Err(400, "Name, e-mail and password are required.");
-            if (s.Users.Any(u => u.Email.Equals(b.Email.Trim(), StringComparison.OrdinalIgnoreCase)))
+            if (s.UserByEmail(b.Email) is not null)
                 return Err(409, "This e-mail is already registered.");
             s.Users.Add(new User { Id = Store.NewId("u"), ProfileId = Store.NewId("p"), Name = b.Name.Trim(),
                 Email = b.Email.Trim(), Password = b.Password, MemberSince = DateTime.UtcNow });
@@ -82,7 +82,7 @@ public static class Program
         });
         open.MapPost("/auth/forgot", (LoginIn b) =>
         {
-            var u = s.Users.Find(x => x.Email.Equals(b.Email?.Trim(), StringComparison.OrdinalIgnoreCase));
+            var u = s.UserByEmail(b.Email);
             if (u is null) return Err(404, "No account uses this e-mail.");
             u.ResetCode = Random.Shared.Next(100000, 1000000).ToString();
             // The portal mails the code; the stand-in writes it to its console.
@@ -91,7 +91,7 @@ public static class Program
         });
         open.MapPost("/auth/reset", (ResetIn b) =>
         {
-            var u = s.Users.Find(x => x.Email.Equals(b.Email?.Trim(), StringComparison.OrdinalIgnoreCase));
+            var u = s.UserByEmail(b.Email);
             if (u?.ResetCode is null || u.ResetCode != b.Code) return Err(400, "The reset code is wrong.");
             if (string.IsNullOrEmpty(b.Password)) return Err(400, "A new password is required.");
             (u.Password, u.ResetCode) = (b.Password, null);

@@ -205,6 +205,7 @@ public class Store
         Activity.Insert(0, new { type, text, created_at = DateTime.UtcNow });
 
     public User? UserOf(string? id) => Users.Find(u => u.Id == id);
+    public User? UserByEmail(string? email) => Users.Find(u => u.Email.Equals(email?.Trim(), StringComparison.OrdinalIgnoreCase));
     public Airport? Airport(string? icao) => Airports.Find(a => a.Icao.Equals(icao?.Trim(), StringComparison.OrdinalIgnoreCase));
     public AcType? Type(string? id) => Types.Find(t => t.Id == id);
     public List<User> Members => Users.FindAll(u => u.Role != "pending");
@@ -332,17 +333,19 @@ public class Store
 
     public object ToursOf(User u)
     {
+        var done = Tours.ToDictionary(t => t, t => LegsDone(u, t));
+        var active = Tours.FirstOrDefault(t => done[t] < t.Legs.Count);
         var badges = Badges(u);
-        var active = Tours.FirstOrDefault(t => LegsDone(u, t) < t.Legs.Count);
         return new
         {
             badges_count = badges.Count,
-            remaining_flights = Tours.Sum(t => t.Legs.Count - LegsDone(u, t)),
+            remaining_flights = Tours.Sum(t => t.Legs.Count - done[t]),
             network_complete = active is null,
             active = active is null ? null : new
             {
-                active.Title, done = LegsDone(u, active), total = active.Legs.Count,
-                legs = active.Legs.Select(l => new { l.FlightNumber, l.Dpt, l.Arr, distance = Leg(l.Dpt, l.Arr).Nm, flight_time = Leg(l.Dpt, l.Arr).Min }),
+                active.Title, done = done[active], total = active.Legs.Count,
+                legs = active.Legs.Select(l => (l, leg: Leg(l.Dpt, l.Arr)))
+                    .Select(x => new { x.l.FlightNumber, x.l.Dpt, x.l.Arr, distance = x.leg.Nm, flight_time = x.leg.Min }),
             },
             badges,
         };
