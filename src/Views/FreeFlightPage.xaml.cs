@@ -18,6 +18,7 @@ public partial class FreeFlightPage : UserControl
     private static readonly Brush GreenBg = Freeze(Color.FromArgb(28, 52, 199, 89));
 
     private string? _pendingRoute;
+    private string? _pendingFlightNo;
     private List<string>? _allowedIds;
     private bool _loaded;
     private int _depOffset = 45;
@@ -39,6 +40,7 @@ public partial class FreeFlightPage : UserControl
             if (!string.IsNullOrWhiteSpace(pf.Dep)) DepBox.Text = pf.Dep;
             if (!string.IsNullOrWhiteSpace(pf.Arr)) ArrBox.Text = pf.Arr;
             _pendingRoute = pf.Route;
+            _pendingFlightNo = pf.FlightNo;
             _allowedIds = pf.AllowedAircraftIds;
             // Cleared so the prefill is consumed once and a later visit to this page starts empty.
             Session.Pending = null;
@@ -152,7 +154,7 @@ public partial class FreeFlightPage : UserControl
             AircraftDisplay = ac.Display,
             Dep = dep,
             Arr = arr,
-            FlightNo = null,
+            FlightNo = _pendingFlightNo,
             Route = _pendingRoute,
             SimbriefType = ac.SimbriefType,
             // rules-driven default network departure ("HHmmz") when none entered
