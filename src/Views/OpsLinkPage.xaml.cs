@@ -35,6 +35,8 @@ public partial class OpsLinkPage : UserControl
     // Brush nesneleri bir kez oluşturulur,
     // Freeze() ile thread-safe hale getirilir ve static readonly ile paylaşılır.
     private static readonly HttpClient _httpPlat = new() { Timeout = TimeSpan.FromSeconds(8) };
+    // DRADETO_FEEDS_URL, when set, takes the place of the VATSIM and IVAO hosts below (same paths), e.g. the portal stand-in.
+    private static readonly string? _feedsUrl = Environment.GetEnvironmentVariable("DRADETO_FEEDS_URL")?.TrimEnd('/') is { Length: > 0 } u ? u : null;
     private static readonly Brush Amber = Freeze(Color.FromRgb(255, 159, 10));           // 🔶 Uyarı/orange
     private static readonly Brush Green = Freeze(Color.FromRgb(52, 199, 89));            // ✅ Başarı/green
     private static readonly Brush Red = Freeze(Color.FromRgb(255, 69, 58));              // ❌ Hata/red
@@ -902,7 +904,7 @@ public partial class OpsLinkPage : UserControl
         {
             try
             {
-                var data = await _httpPlat.GetStringAsync("https://data.vatsim.net/v3/vatsim-data.json");
+                var data = await _httpPlat.GetStringAsync((_feedsUrl ?? "https://data.vatsim.net") + "/v3/vatsim-data.json");
                 // Set right after the download succeeds, so a parse error later still counts as
                 // reached (OFFLINE) rather than ERROR.
                 fetched = true;
@@ -926,7 +928,7 @@ public partial class OpsLinkPage : UserControl
                         }
                     try
                     {
-                        using var j = System.Text.Json.JsonDocument.Parse(await _httpPlat.GetStringAsync("https://data.vatsim.net/v3/transceivers-data.json"));
+                        using var j = System.Text.Json.JsonDocument.Parse(await _httpPlat.GetStringAsync((_feedsUrl ?? "https://data.vatsim.net") + "/v3/transceivers-data.json"));
                         foreach (var s in j.RootElement.EnumerateArray())
                         {
                             if (!s.TryGetProperty("callsign", out var csEl)) continue;
@@ -956,7 +958,7 @@ public partial class OpsLinkPage : UserControl
         {
             try
             {
-                var data = await _httpPlat.GetStringAsync("https://api.ivao.aero/v2/tracker/whazzup");
+                var data = await _httpPlat.GetStringAsync((_feedsUrl ?? "https://api.ivao.aero") + "/v2/tracker/whazzup");
                 fetched = true;
                 using var j = System.Text.Json.JsonDocument.Parse(data);
                 if (j.RootElement.TryGetProperty("clients", out var cl))

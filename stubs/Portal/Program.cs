@@ -202,6 +202,7 @@ public static class Program
             return Results.Ok();
         });
         any.MapPost("/opslink/position/end", (HttpContext c) => { s.Positions.Remove(Caller(c).Id); return Results.Ok(); });
+        Feeds.Map(app, s);
 
         // --- Flight reports ---
         bool CanReview(User u) => u.Role is "admin" or "fleet" or "dispatch";

@@ -153,6 +153,17 @@ public class Pirep
     public string? Reviewer { get; set; }
 }
 
+// A controller online on VATSIM or IVAO, placed at a seeded airport.
+public class Controller
+{
+    public string Network { get; set; } = "";     // VATSIM | IVAO
+    public string Callsign { get; set; } = "";
+    public string Frequency { get; set; } = "";   // MHz, e.g. "121.800"
+    public int Facility { get; set; }
+    public int VisualRange { get; set; }          // NM
+    public string Airport { get; set; } = "";
+}
+
 // The last position a pilot reported from OpsLink.
 public class Position
 {
@@ -179,6 +190,7 @@ public class Store
     public List<News> News { get; set; } = new();
     public List<JsonObject> NetworkEvents { get; set; } = new();
     public List<ManualEvent> ManualEvents { get; set; } = new();
+    public List<Controller> Controllers { get; set; } = new();
     public List<Tour> Tours { get; set; } = new();
     public List<Booking> Bookings { get; set; } = new();
     public JsonObject Rules { get; set; } = new();
@@ -275,6 +287,7 @@ public class Store
     public object PilotOut(User u) => new
     {
         id = u.ProfileId, user_id = u.Id, u.Name, u.PilotId, u.Callsign, u.Role,
+        role_label = u.Role switch { "admin" => "Administrator", "fleet" => "Fleet manager", "dispatch" => "Dispatcher", _ => "Pilot" },
         status = Positions.ContainsKey(u.Id) ? "busy" : "available",
         u.AvatarUrl, u.Bio, u.VatsimId, u.IvaoId, u.Country, u.Discord, u.MemberSince,
         flights = Filed(u).Count(), flight_time_min = Filed(u).Sum(p => p.FlightTime ?? 0),
@@ -436,12 +449,16 @@ public class Store
             };
         }).ToList();
         int On(string n) => pilots.Count(p => p.network == n);
-        // The stand-in has no outside feed, so a network's feed holds just our pilots on it.
+        // The stand-in's feeds (Feeds.cs) hold just our pilots, so a network's feed counts only them.
         return new
         {
             meta = new { feed_vatsim = On("VATSIM"), feed_ivao = On("IVAO"), our_vatsim = On("VATSIM"), our_ivao = On("IVAO") },
             pilots,
-            atc = Array.Empty<object>(),
+            atc = Controllers.Select(c => new
+            {
+                c.Callsign, c.Frequency, c.Facility, c.Network, type = c.Callsign[(c.Callsign.LastIndexOf('_') + 1)..],
+                lat = Airport(c.Airport)?.Lat, lon = Airport(c.Airport)?.Lon, c.Airport, airport_name = Airport(c.Airport)?.Name,
+            }),
         };
     }
 }
