@@ -32,7 +32,8 @@ public class SimConnect : IDisposable
     public event RecvSimobjectDataEventHandler? OnRecvSimobjectData;
 
     private readonly EventWaitHandle _signal;
-    private readonly FlightScript _script = new();
+    // One flight for the life of the process: a new connection goes on with it, or starts it over once it has ended.
+    private static readonly FlightScript Flight = new();
     // Messages wait here until the client's ReceiveMessage dispatches them on its own thread.
     private readonly ConcurrentQueue<Action> _inbox = new();
     private readonly Dictionary<Enum, List<string>> _defs = new();
@@ -42,6 +43,7 @@ public class SimConnect : IDisposable
     public SimConnect(string szName, IntPtr hWnd, uint UserEventWin32, WaitHandle hEventHandle, uint ConfigIndex)
     {
         _signal = (EventWaitHandle)hEventHandle;
+        Flight.Start();
         Post(() => OnRecvOpen?.Invoke(this, new SIMCONNECT_RECV_OPEN()));
     }
 
@@ -54,7 +56,7 @@ public class SimConnect : IDisposable
 
     public void RegisterDataDefineStruct<T>(Enum dwID) => _structs[dwID] = typeof(T);
 
-    // Only SECOND is known here: the definition's data is sent once a second.
+    // Only SECOND is known here: the definition's data is sent at once, then once a second.
     public void RequestDataOnSimObject(Enum RequestID, Enum DefineID, uint ObjectID, SIMCONNECT_PERIOD Period,
                                        SIMCONNECT_DATA_REQUEST_FLAG Flags, uint origin, uint interval, uint limit)
     {
@@ -62,9 +64,9 @@ public class SimConnect : IDisposable
         var type = _structs[DefineID];
         _timers.Add(new Timer(_ =>
         {
-            var data = Fill(defs, type, _script.Now());
+            var data = Fill(defs, type, Flight.Now());
             Post(() => OnRecvSimobjectData?.Invoke(this, new SIMCONNECT_RECV_SIMOBJECT_DATA { dwData = new[] { data } }));
-        }, null, 1000, 1000));
+        }, null, 0, 1000));
     }
 
     public void ReceiveMessage()
@@ -100,14 +102,14 @@ public class SimConnect : IDisposable
         "PLANE LONGITUDE" => s.Lon,
         "PLANE ALTITUDE" => s.AltFt,
         "PRESSURE ALTITUDE" => s.AltFt + (1013.25 - FlightScript.QnhHpa) * 27.3,
-        "PLANE HEADING DEGREES TRUE" => FlightScript.HeadingDeg,
-        "PLANE HEADING DEGREES MAGNETIC" => FlightScript.HeadingDeg - FlightScript.MagVarDeg,
+        "PLANE HEADING DEGREES TRUE" => s.HdgDeg,
+        "PLANE HEADING DEGREES MAGNETIC" => s.HdgDeg - FlightScript.MagVarDeg,
         "GROUND VELOCITY" => s.GsKt,
         "AIRSPEED INDICATED" => s.IasKt,
         "VERTICAL SPEED" => s.VsFpm,
         "FUEL TOTAL QUANTITY WEIGHT" => s.FuelKg,
         "TOTAL WEIGHT" => s.TotalWeightKg,
-        "SIMULATION RATE" => 1,
+        "SIMULATION RATE" => Flight.Speed,
         "G FORCE" => 1,
         "AIRSPEED MACH" => s.Mach,
         "PLANE TOUCHDOWN NORMAL VELOCITY" => -s.TouchdownFpm,
@@ -131,6 +133,7 @@ public class SimConnect : IDisposable
         "LIGHT NAV" => s.Light('N') ? 1 : 0,
         "CABIN SEATBELTS ALERT SWITCH" => s.Belt ? 1 : 0,
         "AUTOPILOT MASTER" => s.Autopilot ? 1 : 0,
+        "AUTOPILOT APPROACH HOLD" or "AUTOPILOT NAV1 LOCK" or "AUTOPILOT GLIDESLOPE HOLD" => s.Appr ? 1 : 0,
         _ => 0,
     };
 }

@@ -4,5 +4,5 @@ using Stubs;
 
 int port = args.Length > 0 ? int.Parse(args[0]) : 49000;
 using var server = new XPlaneServer(port);
-Console.WriteLine($"X-Plane stand-in on 127.0.0.1:{port}; the flight starts with the first subscription. Ctrl+C stops it.");
+Console.WriteLine($"X-Plane stand-in on 127.0.0.1:{port}; the flight starts with the first subscription, goes on across reconnects and starts over once it has ended. Ctrl+C stops it.");
 Thread.Sleep(Timeout.Infinite);

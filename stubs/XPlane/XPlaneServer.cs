@@ -20,6 +20,7 @@ internal sealed class XPlaneServer : IDisposable
     // Subscriptions by the client's address, then by the index the client gave.
     private readonly Dictionary<IPEndPoint, Dictionary<int, Sub>> _subs = new();
     private readonly Timer _timer;
+    private volatile bool _disposed;
 
     public XPlaneServer(int port)
     {
@@ -30,8 +31,10 @@ internal sealed class XPlaneServer : IDisposable
 
     public void Dispose()
     {
+        _disposed = true;
         _timer.Dispose();
-        _udp.Dispose();
+        // Under the lock, so that no answer is being sent while the socket closes.
+        lock (_subs) _udp.Dispose();
     }
 
     // "RREF\0", frequency, index, then the dataref's path in 400 bytes; frequency 0 unsubscribes.
@@ -50,8 +53,8 @@ internal sealed class XPlaneServer : IDisposable
                 {
                     if (freq > 0)
                     {
-                        // The flight starts over when someone subscribes while nobody else is.
-                        if (_subs.Count == 0) _script.Restart();
+                        // A new client starts the flight, or starts it over once it has ended; a flight under way goes on.
+                        if (!_subs.ContainsKey(from)) _script.Start();
                         if (!_subs.TryGetValue(from, out var mine)) _subs[from] = mine = new();
                         mine[index] = new Sub(path, freq);
                     }
@@ -59,7 +62,8 @@ internal sealed class XPlaneServer : IDisposable
                 }
             }
         }
-        catch (ObjectDisposedException) { }
+        // Receive can throw more than ObjectDisposedException while Dispose closes the socket.
+        catch (Exception) when (_disposed) { }
         catch (SocketException) { }
     }
 
@@ -68,6 +72,7 @@ internal sealed class XPlaneServer : IDisposable
     {
         lock (_subs)
         {
+            if (_disposed) return;
             var s = _script.Now();
             var now = DateTime.UtcNow;
             foreach (var (client, mine) in _subs)
@@ -86,23 +91,24 @@ internal sealed class XPlaneServer : IDisposable
         }
     }
 
-    private static float Value(string path, FlightScript.State s)
+    private float Value(string path, FlightScript.State s)
     {
-        double gsMs = s.GsKt * 0.514444, hdg = FlightScript.HeadingDeg * Math.PI / 180;
+        double gsMs = s.GsKt * 0.514444, hdg = s.HdgDeg * Math.PI / 180;
         return (float)(path switch
         {
             "sim/flightmodel/position/latitude" => s.Lat,
             "sim/flightmodel/position/longitude" => s.Lon,
             "sim/flightmodel/position/elevation" => s.AltFt * 0.3048,
             "sim/flightmodel2/position/pressure_altitude" => s.AltFt + (1013.25 - FlightScript.QnhHpa) * 27.3,
-            "sim/flightmodel/position/psi" => FlightScript.HeadingDeg,
-            "sim/flightmodel/position/mag_psi" => FlightScript.HeadingDeg - FlightScript.MagVarDeg,
+            "sim/flightmodel/position/psi" => s.HdgDeg,
+            "sim/flightmodel/position/mag_psi" => s.HdgDeg - FlightScript.MagVarDeg,
             "sim/flightmodel/position/groundspeed" => gsMs,
             "sim/flightmodel/position/indicated_airspeed" => s.IasKt,
             "sim/flightmodel/position/vh_ind_fpm" => s.VsFpm,
             "sim/flightmodel/weight/m_fuel_total" => s.FuelKg,
             "sim/flightmodel/weight/m_total" => s.TotalWeightKg,
-            "sim/time/sim_speed" or "sim/flightmodel/forces/g_nrml" => 1,
+            "sim/time/sim_speed" => _script.Speed,
+            "sim/flightmodel/forces/g_nrml" => 1,
             "sim/flightmodel/misc/machno" => s.Mach,
             // OpenGL world axes: x east, z south.
             "sim/flightmodel/position/local_vx" => gsMs * Math.Sin(hdg),
@@ -126,6 +132,9 @@ internal sealed class XPlaneServer : IDisposable
             "sim/cockpit2/switches/navigation_lights_on" => s.Light('N') ? 1 : 0,
             "sim/cockpit/switches/fasten_seat_belts" => s.Belt ? 2 : 0,
             "sim/cockpit2/autopilot/servos_on" => s.Autopilot ? 1 : 0,
+            // 2: captured.
+            "sim/cockpit2/autopilot/approach_status" or "sim/cockpit2/autopilot/nav_status"
+                or "sim/cockpit2/autopilot/glideslope_status" => s.Appr ? 2 : 0,
             _ => 0,
         });
     }

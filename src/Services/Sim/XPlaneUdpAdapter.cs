@@ -75,7 +75,8 @@ public class XPlaneUdpAdapter : ISimAdapter
     {
         var vals = new float[Refs.Length];
         bool got = false;
-        DateTime started = DateTime.UtcNow, next = started;
+        // The timeout counts from the start, then from the last data.
+        DateTime last = DateTime.UtcNow, next = last;
         try
         {
             Subscribe(udp, Freq);
@@ -84,12 +85,16 @@ public class XPlaneUdpAdapter : ISimAdapter
                 try
                 {
                     var from = new IPEndPoint(IPAddress.Any, 0);
-                    if (Read(udp.Receive(ref from), vals) && !got) { got = true; next = DateTime.UtcNow; OnStatus?.Invoke("X-Plane data received"); }
+                    if (Read(udp.Receive(ref from), vals))
+                    {
+                        last = DateTime.UtcNow;
+                        if (!got) { got = true; next = last; OnStatus?.Invoke("X-Plane data received"); }
+                    }
                 }
                 // Receive timeouts, and on Windows the "port unreachable" while nothing listens.
                 catch (SocketException) { }
                 var now = DateTime.UtcNow;
-                if (!got && now - started > NoDataTimeout) { Disconnect(); OnError?.Invoke("No data from X-Plane"); return; }
+                if (now - last > NoDataTimeout) { Disconnect(); OnError?.Invoke(got ? "X-Plane stopped sending data" : "No data from X-Plane"); return; }
                 if (got && now >= next && !_stop)
                 {
                     next = next.AddSeconds(1) > now ? next.AddSeconds(1) : now.AddSeconds(1);
