@@ -59,7 +59,7 @@ public class VatsimEventDto
         // "24 May · 10:00–14:00z"; a multi-day end would lose its date.
         string end = DateTime.TryParse(e, CultureInfo.InvariantCulture,
                 DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var en)
-            ? "–" + en.ToString("HH:mm")
+            ? "–" + en.ToString("HH:mm", CultureInfo.InvariantCulture)
             : "";
 
         // InvariantCulture keeps the month abbreviation in English regardless of the user's

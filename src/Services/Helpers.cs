@@ -33,7 +33,8 @@ namespace DradeTo.App.Services
                 tb.TextChanged -= TbChanged; tb.TextChanged += TbChanged;
                 // If the box is already loaded, Loaded will not fire again, so the watermark is
                 // drawn here at once.
-                if (tb.IsLoaded) UpdateWatermark(tb, string.IsNullOrEmpty(tb.Text));
+                // An adorner showing the old hint is removed first, so the new text is drawn.
+                if (tb.IsLoaded) { UpdateWatermark(tb, false); UpdateWatermark(tb, string.IsNullOrEmpty(tb.Text)); }
             }
             else if (d is PasswordBox pb)
             {
@@ -109,9 +110,7 @@ namespace DradeTo.App.Services
             // empty filter they let everything through.
             tb.PreviewTextInput -= OnPreviewText; tb.PreviewTextInput += OnPreviewText;
             tb.PreviewKeyDown -= OnKeyDown; tb.PreviewKeyDown += OnKeyDown;
-            // AddPastingHandler has no matching remove here, so each change of the filter adds
-            // another paste handler.
-            DataObject.AddPastingHandler(tb, OnPaste);
+            DataObject.RemovePastingHandler(tb, OnPaste); DataObject.AddPastingHandler(tb, OnPaste);
         }
 
         private static bool Allowed(string kind, string text)
@@ -217,6 +216,7 @@ namespace DradeTo.App.Services
                 Margin = new Thickness(14, top ? 9 : 0, 12, 0),
                 TextTrimming = TextTrimming.CharacterEllipsis,
             };
+            AddVisualChild(_text);
         }
 
         protected override int VisualChildrenCount => 1;

@@ -69,9 +69,9 @@ public partial class AboutDialog : Window
         {
             return;
         }
-        try { Process.Start(new ProcessStartInfo { FileName = _updateExe, Arguments = "--uninstall", UseShellExecute = false }); } catch { }
-        // Exits straight after starting the uninstaller, without waiting for it, and exits even if
-        // the start failed.
+        try { Process.Start(new ProcessStartInfo { FileName = _updateExe, Arguments = "--uninstall", UseShellExecute = false }); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "dradeTo OpsLink", MessageBoxButton.OK, MessageBoxImage.Error); return; }
+        // Exits straight after starting the uninstaller, without waiting for it.
         Application.Current.Shutdown();
     }
 

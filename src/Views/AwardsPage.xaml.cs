@@ -109,8 +109,7 @@ public partial class AwardsPage : UserControl
             // The challenge is kept even when Has is false, and the click handlers check Has
             // before using it.
             _challenge = ch;
-            // The challenge card is only made visible here and never collapsed, so a refresh that
-            // returns no challenge leaves the earlier one on screen.
+            // A refresh that returns no challenge hides the card.
             if (ch != null && ch.Has)
             {
                 ChFlightNo.Text = _challenge.FlightNumber;
@@ -123,6 +122,7 @@ public partial class AwardsPage : UserControl
                 ChBook.Visibility  = _challenge.Done ? Visibility.Collapsed : Visibility.Visible;
                 ChallengeCard.Visibility = Visibility.Visible;
             }
+            else ChallengeCard.Visibility = Visibility.Collapsed;
         }
         catch { }
     }

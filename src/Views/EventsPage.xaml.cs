@@ -204,9 +204,10 @@ public partial class EventsPage : UserControl
         // Codes shorter than three characters, or the same airport at both ends, skip the distance
         // lookup and clear the hint.
         if (dep.Length < 3 || arr.Length < 3 || dep == arr) { VaAddInfo.Text = ""; return; }
-        // The handler is async void on LostFocus, so two quick edits can finish out of order. The
-        // last reply to arrive wins the text.
+        // The handler is async void on LostFocus, so two quick edits can finish out of order. A
+        // reply for a pair no longer entered is dropped.
         var d = (await Session.Api.GetDistanceAsync(dep, arr))?.Distance;
+        if (VaDep.Text.Trim().ToUpperInvariant() != dep || VaArr.Text.Trim().ToUpperInvariant() != arr) return;
         if (d == null) { VaAddInfo.Text = ""; return; }
         var dist = d.Value;
         var count = _fleet.FindAll(a => a.RangeNm == 0 || a.RangeNm >= dist).Count;
@@ -271,7 +272,7 @@ public partial class EventsPage : UserControl
         // or has no name.
         var name = _manual.Find(x => x.Id == id)?.Name ?? id;
         if (!ConfirmDialog.AskDelete(Window.GetWindow(this), name)) return;
-        // Delete or refresh errors are swallowed, and the list stays as it was.
-        try { await Session.Api.DeleteManualEventAsync(id!); await RefreshAsync(); } catch { }
+        // A failed delete is shown in Sub, and the list stays as it was.
+        try { await Session.Api.DeleteManualEventAsync(id!); await RefreshAsync(); } catch (Exception ex) { Sub.Text = Loc.T("err_delete") + ex.Message; }
     }
 }

@@ -213,6 +213,8 @@ public partial class FleetPage : UserControl
         try
         {
             var dto = await Session.Api.LookupAircraftTypeAsync(icao);
+            // A form that was closed or given another code meanwhile is left as it is.
+            if (CIcao.Text.Trim() != icao) return;
             if (dto is null || !dto.Found)
             {
                 LookupInfo.Foreground = (System.Windows.Media.Brush)FindResource("Brush.TextSecondary");

@@ -75,8 +75,9 @@ public partial class FreeFlightPage : UserControl
             }
             AircraftCombo.ItemsSource = list;
         }
-        catch
+        catch (Exception ex)
         {
+            Err.Text = Loc.T("err_load") + ex.Message;
         }
     }
 
@@ -97,6 +98,8 @@ public partial class FreeFlightPage : UserControl
             return;
         }
         var d = await Session.Api.GetDistanceAsync(dep, arr);
+        // A reply for a pair no longer entered is dropped; the current pair's own lookup sets the band.
+        if (DepBox.Text.Trim().ToUpperInvariant() != dep || ArrBox.Text.Trim().ToUpperInvariant() != arr) return;
         // A null response or a null distance both hide the band; a stale value from an earlier
         // pair is never left on screen.
         if (d?.Distance is not int nm)

@@ -157,7 +157,8 @@ public partial class LogbookPage : UserControl
         try
         {
             var detail = await Session.Api.GetPirepAsync(row.Id);
-            if (detail != null) ShowDetail(detail);
+            // A reply for a row no longer selected (another row, or Back) is dropped.
+            if (detail != null && List.SelectedItem == row) ShowDetail(detail);
         }
         catch { }
     }

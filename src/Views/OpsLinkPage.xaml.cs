@@ -611,8 +611,8 @@ public partial class OpsLinkPage : UserControl
             _overlay.SetTelemetry((int)Math.Round(FlAlt(s)), ofpCruiseFt, (int)s.IasKt, (int)s.GroundSpeedKt, (int)s.VerticalSpeedFpm,
                 liveLandFpm, s.Com1Mhz, s.Squawk, (int)Math.Round(s.MagHeadingDeg >= 0 ? s.MagHeadingDeg : s.HeadingDeg),
                 dtgNm, progPct, s.FuelKg, s.QnhHpa > 0 ? (int)Math.Round(s.QnhHpa) : -1, s.Com1StandbyMhz);
-            MaybeCheckPlatform();
         }
+        MaybeCheckPlatform();
         HdgVal.Text = $"{(int)((s.MagHeadingDeg >= 0 ? s.MagHeadingDeg : s.HeadingDeg)):000}°";
         UpdateStepper(phase);
         UpdateProgress(s);

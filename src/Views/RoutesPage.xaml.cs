@@ -344,7 +344,10 @@ public partial class RoutesPage : UserControl
             await Session.Api.DeleteManualEventAsync(id);
             await LoadVaAsync();
         }
-        catch { }
+        catch (Exception ex)
+        {
+            RoutesSub.Text = Loc.T("err_delete") + ex.Message;
+        }
     }
 
     private void VaBook_Click(object sender, RoutedEventArgs e)

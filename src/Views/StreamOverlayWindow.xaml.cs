@@ -85,7 +85,7 @@ public partial class StreamOverlayWindow : Window
         Add("FRES", finalRes);
         if (!string.IsNullOrWhiteSpace(depTime))
             parts.Add("STD " + (DateTimeOffset.TryParse(depTime, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var t)
-                ? t.UtcDateTime.ToString("HH:mm") + "Z" : depTime));
+                ? t.UtcDateTime.ToString("HH:mm", CultureInfo.InvariantCulture) + "Z" : depTime));
         LoadText.Text = string.Join("  ·  ", parts);
         LoadText.Visibility = parts.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
