@@ -117,7 +117,7 @@ namespace DradeTo.App.Services
         {
             // Checking each character on its own covers typed compositions and pasted strings of
             // any length; an empty string passes.
-            foreach (var c in text) // #3: KEIN char.ToUpper (Türkisch-I etc. locale-abhängig)
+            foreach (var c in text) // KEIN char.ToUpper (Türkisch-I etc. locale-abhängig)
             {
                 bool ok = kind switch
                 {
@@ -179,7 +179,7 @@ namespace DradeTo.App.Services
             if (sender is not TextBox tb) return;
             var kind = GetFilter(tb);
             if (string.IsNullOrEmpty(kind)) return;
-            // #8: nicht-Text-Einfügung blockieren statt (null)-Crash in Allowed
+            // nicht-Text-Einfügung blockieren statt (null)-Crash in Allowed
             if (e.DataObject.GetDataPresent(System.Windows.DataFormats.Text))
             {
                 // GetDataPresent was true, so the Text format is expected to be readable here.
@@ -200,7 +200,7 @@ namespace DradeTo.App.Services
             // The hint never takes mouse clicks, so clicks still reach the field underneath.
             IsHitTestVisible = false;
             // rein visuell → echter Binding an IsVisible statt Loaded/Unloaded-Kopplung
-            // (würde sonst auf Re-Parent feuern und wegfaden, #21)
+            // (würde sonst auf Re-Parent feuern und wegfaden)
             SetBinding(VisibilityProperty, new System.Windows.Data.Binding("IsVisible")
             { Source = adorned, Converter = new System.Windows.Controls.BooleanToVisibilityConverter() });
             // Gray is used when no application is running or the resource is missing.

@@ -31,7 +31,7 @@ namespace DradeTo.App.Services
 
         /// <summary>Aufbau-Akte: ausgewählte Flugnr + Route aus dem Wochenplan.</summary>
         public static PendingFlight? Pending { get; set; }
-        /// <summary>Laufender Slot (v0.12.6): Aircraft aus v1/flights (Slot-Fix 3).</summary>
+        /// <summary>Laufender Slot: Aircraft aus v1/flights.</summary>
         public static ActiveFlight? ActiveFlight { get; set; }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace DradeTo.App.Services
             // saved token, so auto-login cannot bring the session back.
             Token = null; Me = null; Pending = null; ActiveFlight = null; CurrentTenantId = null;
             Api.SetToken(null); Api.SetTenant(null);
-            TokenStore.Clear(); // v0.9.7: Auto-Login-Token weg
+            TokenStore.Clear(); // Auto-Login-Token weg
         }
 
         /// <summary>
@@ -86,17 +86,17 @@ namespace DradeTo.App.Services
         public string? FlightNo { get; set; }
         public string? Callsign { get; set; }
         public string? Route { get; set; }
-        public string? DepTime { get; set; }        // v0.12.35: ISO-dep_time
+        public string? DepTime { get; set; }        // ISO-dep_time
         public string? SimbriefType { get; set; }
         public string? AircraftIcao { get; set; }   // Export-Type-Rule falls Query-Type leer
-        public double? RouteNm { get; set; }        // v0.12.5: FPL-Distanz rein (Slot-Fix 4)
+        public double? RouteNm { get; set; }        // FPL-Distanz rein
         /// <summary>
         /// Planned values stay null when no plan has provided them, so they are not shown as zero.
         /// </summary>
-        public int? PlannedBlockFuel { get; set; }  // v0.12.9: PIREP-Prefill (Refuel leer)
+        public int? PlannedBlockFuel { get; set; }  // PIREP-Prefill (Refuel leer)
         public int? PlannedZfw { get; set; }
         public int? PlannedCruiseAlt { get; set; }
-        // v0.12.9: SimBrief-Verteilung (web-Parität).
+        // SimBrief-Verteilung (web-Parität).
         public int? PlannedPax { get; set; }
         public int? PlannedBag { get; set; }
         public int? PlannedCargo { get; set; }        // = cargo
