@@ -315,12 +315,12 @@ public partial class OpsLinkPage : UserControl
         if (connected)
         { 
             SimStatusText.Text = Loc.T("ops_st_simon") + (string.IsNullOrEmpty(simName) ? "" : " · " + simName); 
-            SimStatusIcon.Foreground = Freeze(Color.FromRgb(52, 199, 89)); 
+            SimStatusIcon.Foreground = Green; 
         }
         else
         { 
             SimStatusText.Text = Loc.T("ops_st_simoff"); 
-            SimStatusIcon.Foreground = Freeze(Color.FromRgb(255, 69, 58)); 
+            SimStatusIcon.Foreground = Red; 
         }
     }
     private void SetFlightStatus(string? phase) => FlightStatusText.Text = string.IsNullOrEmpty(phase) ? Loc.T("ops_st_noflight") : phase;
@@ -540,7 +540,7 @@ public partial class OpsLinkPage : UserControl
             // zero. If none are negative, it picks the value with the smallest magnitude. For
             // example, -180, -240, -90 and +20 gives -90.
             if (s.TouchdownFpm > -99999 && Math.Abs(s.TouchdownFpm) >= 1) landVs = -Math.Abs(s.TouchdownFpm);
-            else { var candidates = new List<double>(_vsHist) { s.VerticalSpeedFpm }; var decsc = candidates.Where(v => v < 0).ToList(); landVs = decsc.Count > 0 ? decsc.Max() : candidates.OrderBy(v => Math.Abs(v)).First(); }
+            else { var candidates = new List<double>(_vsHist) { s.VerticalSpeedFpm }; var descents = candidates.Where(v => v < 0).ToList(); landVs = descents.Count > 0 ? descents.Max() : candidates.OrderBy(v => Math.Abs(v)).First(); }
             _landingRate = landVs;
             // A HardLandingFpm of 0 or less turns the hard-landing check off.
             _hardLanding = _rules.HardLandingFpm > 0 && Math.Abs(_landingRate) > _rules.HardLandingFpm;
@@ -572,8 +572,8 @@ public partial class OpsLinkPage : UserControl
         {
             var cs = (_flight?.Callsign ?? "").Trim();
             var acNo = (!string.IsNullOrEmpty(cs) ? cs : (_flight?.FlightNo?.Trim() ?? ""));
-            var pres = acNo.Length > 0 ? acNo + " · " : "";
-            var details = pres + _flight?.Dep + "→" + _flight?.Arr;
+            var prefix = acNo.Length > 0 ? acNo + " · " : "";
+            var details = prefix + _flight?.Dep + "→" + _flight?.Arr;
             var state = PhaseLabel(phase);
             // Flight level is the altitude in hundreds of feet: 35,020 ft gives 350, shown as
             // FL350. It is added only when airborne and positive.
@@ -598,11 +598,11 @@ public partial class OpsLinkPage : UserControl
             int dtgNm = -1, progPct = -1;
             if (_flight?.ArrLat is double ar && _flight.ArrLon is double ao)
             {
-                double dtg = NmBetween2(s.Latitude, s.Longitude, ar, ao);
+                double dtg = NmBetween(s.Latitude, s.Longitude, ar, ao);
                 dtgNm = (int)Math.Round(dtg);
                 if (_flight.DepLat is double dl && _flight.DepLon is double dlo)
                 {
-                    double total = NmBetween2(dl, dlo, ar, ao);
+                    double total = NmBetween(dl, dlo, ar, ao);
                     // Progress is the share of the great-circle distance from departure already
                     // closed, clamped to 0..100. Routes of 1 NM or less get -1.
                     if (total > 1) progPct = (int)Math.Round(Math.Clamp((total - dtg) / total * 100.0, 0, 100));
@@ -793,7 +793,7 @@ public partial class OpsLinkPage : UserControl
                 foreach (var (cs, f, lat, lon, rng) in _atcStations)
                 {
                     if (Math.Abs(f - s.Com1Mhz) > 0.011) continue;
-                    double d = NmBetween2(s.Latitude, s.Longitude, lat, lon);
+                    double d = NmBetween(s.Latitude, s.Longitude, lat, lon);
                     // Stations on the tuned frequency that are within their own range win, nearest
                     // first. A station out of range can only be chosen, as the nearest within 900
                     // NM, while no in-range match has been seen.
@@ -889,10 +889,10 @@ public partial class OpsLinkPage : UserControl
         bool isAreaCtrl = typeCs == "CTR" || typeCs == "FSS";
         // Area control (CTR, FSS) looks in the FIR table first and airport-level positions look in
         // the airport table first; each falls back to the other table.
-        string? nameNm = isAreaCtrl
+        string? name = isAreaCtrl
             ? (_firName!.TryGetValue(prefix, out var fo) ? fo : null) ?? (_aptName!.TryGetValue(prefix, out var ao) ? ao : null)
             : (_aptName!.TryGetValue(prefix, out var an) ? an : null) ?? (_firName!.TryGetValue(prefix, out var fo2) ? fo2 : null);
-        return nameNm is not null ? nameNm + " " + type : callsign;
+        return name is not null ? name + " " + type : callsign;
     }
 
     /// <summary>Pilotun VATSIM/IVAO'da çevrimiçi olup olmadığını ve frekanstaki ATC istasyonlarını bulur.</summary>
@@ -908,15 +908,15 @@ public partial class OpsLinkPage : UserControl
                 // Set right after the download succeeds, so a parse error later still counts as
                 // reached (OFFLINE) rather than ERROR.
                 fetched = true;
-                using var tmp = System.Text.Json.JsonDocument.Parse(data);
+                using var doc = System.Text.Json.JsonDocument.Parse(data);
                 bool online = false;
-                if (tmp.RootElement.TryGetProperty("pilots", out var pl))
+                if (doc.RootElement.TryGetProperty("pilots", out var pl))
                     foreach (var p in pl.EnumerateArray()) if (p.TryGetProperty("cid", out var c) && c.ToString() == vid) { online = true; break; }
                 if (online)
                 {
                     var rng = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
                     // -----------------------------------  Kontrolörler ve görüş menzilleri ------------------------------
-                    if (tmp.RootElement.TryGetProperty("controllers", out var cl))
+                    if (doc.RootElement.TryGetProperty("controllers", out var cl))
                         foreach (var s in cl.EnumerateArray())
                         {
                             if (!s.TryGetProperty("callsign", out var csEl)) continue;
@@ -932,10 +932,10 @@ public partial class OpsLinkPage : UserControl
                         foreach (var s in j.RootElement.EnumerateArray())
                         {
                             if (!s.TryGetProperty("callsign", out var csEl)) continue;
-                            var cs = csEl.GetString() ?? ""; if (!rng.TryGetValue(cs, out var vor)) continue;
+                            var cs = csEl.GetString() ?? ""; if (!rng.TryGetValue(cs, out var visualRange)) continue;
                             // A reported visual range over 5 NM is used, capped at 1000 NM;
                             // otherwise the suffix-based range applies.
-                            double eff = vor > 5 ? Math.Min(vor, 1000) : TypeRange(cs);
+                            double eff = visualRange > 5 ? Math.Min(visualRange, 1000) : TypeRange(cs);
                             if (!s.TryGetProperty("transceivers", out var ts)) continue;
                             // Transceiver frekansı Hz cinsinden; konum latDeg/lonDeg.
                             foreach (var t in ts.EnumerateArray())
@@ -963,10 +963,10 @@ public partial class OpsLinkPage : UserControl
                 using var j = System.Text.Json.JsonDocument.Parse(data);
                 if (j.RootElement.TryGetProperty("clients", out var cl))
                 {
-                    bool h = false;
+                    bool online = false;
                     if (cl.TryGetProperty("pilots", out var plts))
-                        foreach (var p in plts.EnumerateArray()) if (p.TryGetProperty("userId", out var u) && u.ToString() == iid) { h = true; break; }
-                    if (h && cl.TryGetProperty("atcs", out var atcs))
+                        foreach (var p in plts.EnumerateArray()) if (p.TryGetProperty("userId", out var u) && u.ToString() == iid) { online = true; break; }
+                    if (online && cl.TryGetProperty("atcs", out var atcs))
                         foreach (var a in atcs.EnumerateArray())
                         {
                             var cs = a.TryGetProperty("callsign", out var c) ? c.GetString() ?? "" : "";
@@ -974,12 +974,12 @@ public partial class OpsLinkPage : UserControl
                             double frq = 0; if (a.TryGetProperty("atcSession", out var atcSess) && atcSess.TryGetProperty("frequency", out var fe))
                                 // Kültürden bağımsız frekans ayrıştırma (InvariantCulture).
                                 frq = fe.ValueKind == JsonValueKind.Number ? fe.GetDouble() : double.TryParse(fe.GetString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var dd) ? dd : 0;
-                            double ln = 0, lt = 0;
+                            double lat = 0, lon = 0;
                             if (a.TryGetProperty("lastTrack", out var tk))
-                            { if (tk.TryGetProperty("latitude", out var la)) ln = la.GetDouble(); if (tk.TryGetProperty("longitude", out var lo)) lt = lo.GetDouble(); }
-                            if (frq >= 118 && frq <= 137) atc.Add((cs, frq, ln, lt, TypeRange(cs)));
+                            { if (tk.TryGetProperty("latitude", out var la)) lat = la.GetDouble(); if (tk.TryGetProperty("longitude", out var lo)) lon = lo.GetDouble(); }
+                            if (frq >= 118 && frq <= 137) atc.Add((cs, frq, lat, lon, TypeRange(cs)));
                         }
-                    if (h) return ("IVAO", atc);
+                    if (online) return ("IVAO", atc);
                 }
             }
             catch { }
@@ -1145,8 +1145,8 @@ public partial class OpsLinkPage : UserControl
         // Wind direction is wrapped into 0..359: -10 becomes 350 and 360 becomes 000. Negative
         // inputs mean no data and leave the suffix out.
         string wind = s.WindDirDeg >= 0 && s.WindKt >= 0 ? $" · rüzgar {((int)Math.Round(s.WindDirDeg) % 360 + 360) % 360:000}/{(int)Math.Round(s.WindKt)}" : "";
-        string tmp = s.OatC > -900 ? $" · OAT {(int)Math.Round(s.OatC)}°C" : "";
-        return wind + tmp;
+        string oat = s.OatC > -900 ? $" · OAT {(int)Math.Round(s.OatC)}°C" : "";
+        return wind + oat;
     }
 
     // Sayısal uçuş numarasına havayolu IATA öneki eklenir (ör. "2421" → "XX2421").
@@ -1202,10 +1202,10 @@ public partial class OpsLinkPage : UserControl
             double dLat = _flight?.DepLat ?? 0, dLon = _flight?.DepLon ?? 0;
             // Uses the great-circle distance between airports when the departure coordinates are
             // not 0,0; otherwise the booking distance.
-            double total = (dLat != 0 || dLon != 0) ? NmBetween2(dLat, dLon, tLat, tLon) : _routeNm;
+            double total = (dLat != 0 || dLon != 0) ? NmBetween(dLat, dLon, tLat, tLon) : _routeNm;
             if (total > 1)
             {
-                double left = NmBetween2(s.Latitude, s.Longitude, tLat, tLon);
+                double left = NmBetween(s.Latitude, s.Longitude, tLat, tLon);
                 double done = Math.Clamp((total - left) / total * 100.0, 0, 100);
                 ProgDone.Width = new GridLength(done, GridUnitType.Star);
                 ProgLeft.Width = new GridLength(Math.Max(0.0001, 100 - done), GridUnitType.Star);
@@ -1213,8 +1213,8 @@ public partial class OpsLinkPage : UserControl
                 // hours, with the hours floored at 0.0003) instead of the current ground speed. No
                 // ETE is shown at 40 kt or below.
                 double gs = _airborneSamples > 30 ? (_flownNm / Math.Max(0.0003, _airborneSimSec / 3600.0)) : s.GroundSpeedKt;
-                string from = gs > 40 ? FormatHm((int)Math.Round(left / gs * 60)) : "—";
-                ProgInfo.Text = string.Format(Loc.T("ops_progress2"), (int)Math.Round(done), (int)Math.Round(left), from);
+                string ete = gs > 40 ? FormatHm((int)Math.Round(left / gs * 60)) : "—";
+                ProgInfo.Text = string.Format(Loc.T("ops_progress2"), (int)Math.Round(done), (int)Math.Round(left), ete);
                 return;
             }
         }
@@ -1224,8 +1224,8 @@ public partial class OpsLinkPage : UserControl
             ProgDone.Width = new GridLength(done, GridUnitType.Star); ProgLeft.Width = new GridLength(Math.Max(0.0001, 100 - done), GridUnitType.Star);
             double left = Math.Max(0, _routeNm - _flownNm);
             double gs = _airborneSamples > 30 ? (_flownNm / Math.Max(0.0003, _airborneSimSec / 3600.0)) : s.GroundSpeedKt;
-            string from = gs > 40 ? FormatHm((int)Math.Round(left / gs * 60)) : "—";
-            ProgInfo.Text = string.Format(Loc.T("ops_progress"), (int)Math.Round(_flownNm), (int)Math.Round(_routeNm), (int)Math.Round(left), from);
+            string ete = gs > 40 ? FormatHm((int)Math.Round(left / gs * 60)) : "—";
+            ProgInfo.Text = string.Format(Loc.T("ops_progress"), (int)Math.Round(_flownNm), (int)Math.Round(_routeNm), (int)Math.Round(left), ete);
         }
         else ProgInfo.Text = string.Format(Loc.T("ops_progress_flown"), (int)Math.Round(_flownNm));
     }
@@ -1568,11 +1568,11 @@ public partial class OpsLinkPage : UserControl
     {
         if (_track.Count < 2) return 0;
         double lat1 = _track[0].Lat, lon1 = _track[0].Lon, lat2 = _track[^1].Lat, lon2 = _track[^1].Lon;
-        return NmBetween2(lat1, lon1, lat2, lon2);
+        return NmBetween(lat1, lon1, lat2, lon2);
     }
 
-    private static double NmBetween(SimSnapshot a, SimSnapshot b) => NmBetween2(a.Latitude, a.Longitude, b.Latitude, b.Longitude);
-    private static double NmBetween2(double lat1, double lon1, double lat2, double lon2)
+    private static double NmBetween(SimSnapshot a, SimSnapshot b) => NmBetween(a.Latitude, a.Longitude, b.Latitude, b.Longitude);
+    private static double NmBetween(double lat1, double lon1, double lat2, double lon2)
     {
         double dLat = Rad(lat2 - lat1), dLon = Rad(lon2 - lon1);
         double x = Math.Sin(dLat / 2) * Math.Sin(dLat / 2) + Math.Cos(Rad(lat1)) * Math.Cos(Rad(lat2)) * Math.Sin(dLon / 2) * Math.Sin(dLon / 2);

@@ -80,12 +80,12 @@ public partial class RoutesPage : UserControl
             "time" => filtered.OrderBy(r => r.FlightTime),
             _ => filtered.OrderBy(r => r.FlightNumber),
         };
-        var arr = sorted.ToList();
+        var ordered = sorted.ToList();
         // Reverse runs after the ascending sort, so rows that tie on the key also swap their
         // relative order when sorting descending.
-        if (_sortDesc) arr.Reverse();
-        List.ItemsSource = arr;
-        RoutesSub.Text = string.Format(Loc.T("routes_summary"), arr.Count);
+        if (_sortDesc) ordered.Reverse();
+        List.ItemsSource = ordered;
+        RoutesSub.Text = string.Format(Loc.T("routes_summary"), ordered.Count);
     }
 
     private void Sort_Click(object sender, MouseButtonEventArgs e)
